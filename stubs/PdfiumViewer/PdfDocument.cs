@@ -24,7 +24,6 @@ namespace PdfiumViewer {
     }
 
     public static PdfDocument Load(string path) {
-      if (!File.Exists(path)) throw new FileNotFoundException("PDF not found.", path);
       IntPtr handle = FPDF_LoadDocument(path, null);
       if (handle == IntPtr.Zero) throw new IOException("pdfium could not open the PDF (error " + FPDF_GetLastError() + "): " + path);
       return new PdfDocument(handle);
@@ -32,11 +31,10 @@ namespace PdfiumViewer {
 
     // Renders the page into a bitmap of the size of bounds and draws it into graphics there.
     public void Render(int page, Graphics graphics, float dpiX, float dpiY, Rectangle bounds, bool forPrinting) {
-      if (page < 0 || page >= PageCount) throw new ArgumentOutOfRangeException("page");
       IntPtr handle = FPDF_LoadPage(document, page);
       if (handle == IntPtr.Zero) throw new IOException("pdfium could not load page " + page + ".");
       try {
-        using (var image = new Bitmap(Math.Max(1, bounds.Width), Math.Max(1, bounds.Height), PixelFormat.Format32bppArgb)) {
+        using (var image = new Bitmap(bounds.Width, bounds.Height, PixelFormat.Format32bppArgb)) {
           BitmapData data = image.LockBits(new Rectangle(0, 0, image.Width, image.Height), ImageLockMode.ReadWrite, PixelFormat.Format32bppArgb);
           try {
             IntPtr target = FPDFBitmap_CreateEx(image.Width, image.Height, 4 /* BGRA */, data.Scan0, data.Stride);
