@@ -117,13 +117,13 @@ class App : Form
         }
         catch (Exception e) { MessageBox.Show(e.Message); }
     }
-    void MoveItems(ListBox a, ListBox b, bool allItems)
+    void MoveItems(ListBox source, ListBox target, bool allItems)
     {
-        Item[] moving = allItems ? a.Items.Cast<Item>().ToArray() : a.SelectedItems.Cast<Item>().ToArray();
+        Item[] moving = allItems ? source.Items.Cast<Item>().ToArray() : source.SelectedItems.Cast<Item>().ToArray();
         foreach (Item x in moving)
         {
-            a.Items.Remove(x);
-            if (!b.Items.Cast<Item>().Any(y => y.PathName == x.PathName)) b.Items.Add(x);
+            source.Items.Remove(x);
+            if (!target.Items.Cast<Item>().Any(y => y.PathName == x.PathName)) target.Items.Add(x);
         }
     }
     void Reorder(int delta)

@@ -5,14 +5,14 @@ using System.Windows.Forms;
 
 internal class ReviewWaitForm : Form {
   public bool Complete;
-  public ReviewWaitForm(CancellationTokenSource token) {
+  public ReviewWaitForm(CancellationTokenSource cancellation) {
     Text = "Jw_cadの出力設定を確認中"; ClientSize = new Size(620, 170); Font = new Font("Yu Gothic UI", 10);
     FormBorderStyle = FormBorderStyle.FixedDialog; MaximizeBox = MinimizeBox = false; StartPosition = FormStartPosition.CenterParent;
     Label label = new Label() { Text="Jw_cadの設定画面で用紙・向き等を確認し、OKを押してください。\r\n設定確認中の時間制限はありません。\r\n設定画面のキャンセルで終了しない場合は、下の中止を押してください。", Dock=DockStyle.Fill, Padding=new Padding(16) };
     Button cancel = new Button() { Text="この処理を中止", Dock=DockStyle.Bottom, Height=36 };
-    cancel.Click += delegate { token.Cancel(); cancel.Enabled=false; label.Text="中止を待っています。印刷済みのジョブは取り消しません。"; };
+    cancel.Click += delegate { cancellation.Cancel(); cancel.Enabled=false; label.Text="中止を待っています。印刷済みのジョブは取り消しません。"; };
     Controls.Add(label); Controls.Add(cancel);
-    FormClosing += delegate(object s, FormClosingEventArgs e) { if (!Complete) { e.Cancel=true; token.Cancel(); } };
+    FormClosing += delegate(object s, FormClosingEventArgs e) { if (!Complete) { e.Cancel=true; cancellation.Cancel(); } };
   }
 }
 internal class PdfOptions : Form {
