@@ -100,7 +100,7 @@ class App : Form
         cancel.Click += delegate { stop = true; if (activeCancellation != null) activeCancellation.Cancel(); Say("中止を要求しました。既に送信した印刷は取り消しません。"); };
         go.Click += async delegate { await Run(); };
         FormClosing += delegate(object sender, FormClosingEventArgs e) { if (busy) { e.Cancel = true; MessageBox.Show("処理中です。「中止」を押し、終了するまでお待ちください。"); } };
-        LoadFolder(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal)));
+        LoadFolder(Environment.GetFolderPath(Environment.SpecialFolder.Personal));
         Say("各図面に保存された印刷範囲を使います。まず1件で出力内容をご確認ください。");
     }
 
@@ -163,7 +163,7 @@ class App : Form
         if (!ConfirmOutputProfile(true)) return;
         string[] sources = right.Items.Cast<Item>().Select(x => x.PathName).ToArray();
         busy = true; stop = false; activeCancellation = new System.Threading.CancellationTokenSource();
-        JwBatchSession.Trace = new Action<string>(Say);
+        JwBatchSession.Trace = Say;
         foreach (Control b in new Control[] { browse, add, all, remove, up, down, go }) b.Enabled = false; left.Enabled = right.Enabled = false; cancel.Enabled = true;
         outputDevice.Enabled = modeIndividual.Enabled = modeCombined.Enabled = printerOptions.Enabled = false;
         Say(combine ? "保存方法: 1つのPDFに結合（一覧順）" : "保存方法: ファイルごとにPDFを保存");
@@ -258,7 +258,7 @@ class App : Form
         if (!ConfirmOutputProfile(false)) return;
         string[] sources = right.Items.Cast<Item>().Select(x => x.PathName).ToArray();
         busy = true; stop = false; activeCancellation = new System.Threading.CancellationTokenSource();
-        JwBatchSession.Trace = new Action<string>(Say);
+        JwBatchSession.Trace = Say;
         foreach (Control b in new Control[] { browse, add, all, remove, up, down, go, printerOptions }) b.Enabled = false;
         left.Enabled = right.Enabled = outputDevice.Enabled = modeIndividual.Enabled = modeCombined.Enabled = false; cancel.Enabled = true;
         int total = 0; var stages = new List<string>(); Say("プリンター: " + selectedPrinter + " / 共通プロパティ設定ID: " + paperProfile.Fingerprint);
