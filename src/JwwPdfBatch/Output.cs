@@ -24,7 +24,7 @@ internal class OutputOptions : Form {
     table.Controls.Add(individual,0,0); table.SetColumnSpan(individual,2); table.Controls.Add(combined,0,1); table.SetColumnSpan(combined,2);
     table.Controls.Add(folder,0,2); var browse = new Button { Text = "保存先選択", Dock = DockStyle.Fill }; table.Controls.Add(browse,1,2);
     table.Controls.Add(new Label { Text = combine ? "結合後のファイル名" : "個別PDFのファイル名", AutoSize = true },0,3); table.Controls.Add(name,0,4); table.SetColumnSpan(name,2);
-    // 選択肢は表示さず、呼出し側が選んだ方式だけで処理する。
+    // 選択肢は表示せず、呼出し側が選んだ方式だけで処理する。
     table.RowStyles[0].Height = table.RowStyles[1].Height = 0F; individual.Visible = combined.Visible = false;
     name.Enabled = combine; if (!combine) name.Text = "元のJWW名で保存（同名は連番）"; combined.CheckedChanged += (s,e) => name.Enabled = combined.Checked;
     folder.Text = Environment.GetFolderPath(Environment.SpecialFolder.Personal);
